@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SimpleTroubleshooter.Tests
+{
+    public class SmtpTests
+    {
+        static SmtpParameters ToMock(int port)
+        {
+            return new SmtpParameters
+            {
+                ServerHost = "127.0.0.1", ServerPort = port, SecurityMode = SmtpSecurityMode.None, TimeoutSeconds = 10,
+                AuthType = SmtpAuthType.None, FromAddress = "test@local.test", ToAddresses = "receiver@local.test",
+                Subject = "Mock test", Body = "Hello mock"
+            };
+        }
+
+        [Fact]
+        public async Task EngineDeliversToMockServer()
+        {
+            int port = TestPorts.Free();
+            var mock = new MockSmtpServer();
+            var received = new TaskCompletionSource<ReceivedEmail>();
+            mock.EmailReceived += email => received.TrySetResult(email);
+            mock.Start(port);
+            byte[] attachment = { 1, 2, 3, 250, 251, 252 };
+            string attachmentPath = Path.GetTempFileName();
+            File.WriteAllBytes(attachmentPath, attachment);
+            try
+            {
+                var p = ToMock(port);
+                p.AuthType = SmtpAuthType.Login; p.Username = "user"; p.Password = "secret";
+                p.CcAddresses = "cc@local.test"; p.BccAddresses = "bcc@local.test";
+                p.CustomHeaders.Add(new KeyValuePair<string, string>("X-Test-Header", "42"));
+                p.AttachmentFilePaths.Add(attachmentPath);
+
+                var result = await new SmtpClientEngine().SendTestEmailAsync(p, CancellationToken.None);
+
+                Assert.True(result.Success, result.Message);
+                Assert.StartsWith("220 ", result.ServerBanner);
+                Assert.Contains("SimpleTroubleshooter Mock Server", result.ServerBanner);
+                Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(5000)));
+                var email = await received.Task;
+                Assert.Equal("test@local.test", email.From);
+                Assert.Equal(new[] { "receiver@local.test", "cc@local.test", "bcc@local.test" }, email.Recipients);
+                Assert.Equal("Mock test", email.Subject);
+                int headerEnd = email.RawContent.IndexOf("\r\n\r\n");
+                Assert.True(headerEnd > 0, "no CRLF blank line between header and body");
+                Assert.Contains("X-Test-Header: 42\r\n", email.RawContent.Substring(0, headerEnd + 2));
+                Assert.Contains(Convert.ToBase64String(attachment), email.RawContent);
+            }
+            finally
+            {
+                mock.Stop();
+                File.Delete(attachmentPath);
+            }
+        }
+
+        [Fact]
+        public async Task FailuresEndInResultWithEngineMessage()
+        {
+            int port = TestPorts.Free();
+            var mock = new MockSmtpServer();
+            mock.Start(port);
+            var engine = new SmtpClientEngine();
+            try
+            {
+                var startTls = ToMock(port);
+                startTls.SecurityMode = SmtpSecurityMode.StartTls;
+                var result = await engine.SendTestEmailAsync(startTls, CancellationToken.None);
+                Assert.False(result.Success);
+                Assert.Equal("Server does not advertise STARTTLS capability in EHLO response.", result.Message);
+
+                var noRecipient = ToMock(port);
+                noRecipient.ToAddresses = " ; , ";
+                result = await engine.SendTestEmailAsync(noRecipient, CancellationToken.None);
+                Assert.False(result.Success);
+                Assert.Equal("No valid recipient email address specified.", result.Message);
+            }
+            finally
+            {
+                mock.Stop();
+            }
+
+            var closed = await engine.SendTestEmailAsync(ToMock(port), CancellationToken.None);
+            Assert.False(closed.Success);
+            Assert.False(string.IsNullOrEmpty(closed.Message));
+        }
+    }
+}
