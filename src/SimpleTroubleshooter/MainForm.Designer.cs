@@ -874,7 +874,7 @@ namespace SimpleTroubleshooter
             switch (type)
             {
                 case TranscriptType.Sent: col = Color.FromArgb(56, 189, 248); break;
-                case TranscriptType.Received: col = line.StartsWith("2") || line.StartsWith("3") ? Color.FromArgb(52, 211, 153) : Color.FromArgb(248, 113, 113); break;
+                case TranscriptType.Received: col = line.StartsWith("<-- 2") || line.StartsWith("<-- 3") ? Color.FromArgb(52, 211, 153) : Color.FromArgb(248, 113, 113); break;
                 case TranscriptType.Tls: col = Color.FromArgb(192, 132, 252); break;
                 case TranscriptType.Success: col = Color.FromArgb(74, 222, 128); break;
                 case TranscriptType.Error: col = Color.FromArgb(248, 113, 113); break;

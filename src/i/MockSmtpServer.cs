@@ -198,7 +198,7 @@ namespace SimpleTroubleshooter
                                     {
                                         dataLine = dataLine.Substring(1);
                                     }
-                                    contentBuilder.AppendLine(dataLine);
+                                    contentBuilder.Append(dataLine).Append("\r\n");
                                 }
                                 
                                 currentMessage.RawContent = contentBuilder.ToString();
