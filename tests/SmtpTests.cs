@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -56,6 +59,63 @@ namespace SimpleTroubleshooter.Tests
             finally
             {
                 mock.Stop();
+                File.Delete(attachmentPath);
+            }
+        }
+
+        [Fact]
+        public async Task EngineEndsEveryLineWithCrLf()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            string attachmentPath = Path.GetTempFileName();
+            File.WriteAllBytes(attachmentPath, new byte[100]);
+            var session = Task.Run(() =>
+            {
+                // Answers line by line as a server that splits on LF would, and keeps every byte it received
+                using (var client = listener.AcceptTcpClient())
+                {
+                    var stream = client.GetStream();
+                    var raw = new StringBuilder();
+                    var line = new StringBuilder();
+                    bool data = false;
+                    string answer = "220 strict";
+                    int b;
+                    do
+                    {
+                        if (answer != null)
+                        {
+                            byte[] reply = Encoding.ASCII.GetBytes(answer + "\r\n");
+                            stream.Write(reply, 0, reply.Length);
+                            data = answer.StartsWith("354");
+                        }
+                        line.Clear();
+                        while ((b = stream.ReadByte()) >= 0 && b != '\n')
+                            line.Append((char)b);
+                        raw.Append(line).Append('\n');
+                        string text = line.ToString().TrimEnd('\r');
+                        answer = data ? (text == "." ? "250 queued" : null) : text == "DATA" ? "354 go" : "250 ok";
+                    } while (b >= 0);
+                    return raw.ToString();
+                }
+            });
+            try
+            {
+                var p = ToMock(((IPEndPoint)listener.LocalEndpoint).Port);
+                p.Body = "first\n.second";
+                p.AttachmentFilePaths.Add(attachmentPath);
+
+                var result = await new SmtpClientEngine().SendTestEmailAsync(p, CancellationToken.None);
+
+                Assert.True(result.Success, result.Message);
+                string sent = await session;
+                Assert.Contains("\r\n..second\r\n", sent);
+                Assert.Contains("\r\n.\r\n", sent);
+                Assert.DoesNotMatch("[^\r]\n", sent.TrimEnd('\n'));
+            }
+            finally
+            {
+                listener.Stop();
                 File.Delete(attachmentPath);
             }
         }

@@ -100,7 +100,7 @@ namespace SimpleTroubleshooter
                 }
 
                 reader = new StreamReader(stream, Encoding.UTF8);
-                writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+                writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\r\n" };
 
                 string greeting = await ReadResponseAsync(reader, cancellationToken);
                 result.ServerBanner = greeting.Trim();
@@ -161,7 +161,7 @@ namespace SimpleTroubleshooter
 
                     stream = sslStream;
                     reader = new StreamReader(stream, Encoding.UTF8);
-                    writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+                    writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\r\n" };
 
                     string retryEhloResponse = await SendCommandAndReadResponseAsync(writer, reader, "EHLO " + ehloHost, cancellationToken);
                     if (!retryEhloResponse.StartsWith("250"))
@@ -448,7 +448,7 @@ namespace SimpleTroubleshooter
                         for (int i = 0; i < base64.Length; i += 76)
                         {
                             int len = Math.Min(76, base64.Length - i);
-                            sb.AppendLine(base64.Substring(i, len));
+                            sb.Append(base64.Substring(i, len)).Append("\r\n");
                         }
                     }
                 }
@@ -477,7 +477,7 @@ namespace SimpleTroubleshooter
                     {
                         sb.Append(".");
                     }
-                    sb.AppendLine(line);
+                    sb.Append(line).Append("\r\n");
                 }
             }
             return sb.ToString();
