@@ -165,7 +165,7 @@ namespace SimpleTroubleshooter
         // =====================================================================
         void BuildWebPage()
         {
-            var page = MakePage("Web Server", "HTTP & HTTPS listener with self-signed certificate");
+            var page = MakePage("Web Server", "HTTP && HTTPS listener with self-signed certificate");
 
             var cfgCard = T.Card(16);
             cfgCard.Height = 250;
@@ -601,6 +601,16 @@ namespace SimpleTroubleshooter
             lblStatus.Text = "  " + msg;
         }
 
+        void OpenUrl(string url)
+        {
+            try
+            {
+                try { System.Diagnostics.Process.Start(url); }
+                catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix) { System.Diagnostics.Process.Start("xdg-open", url); }
+            }
+            catch (Exception ex) { MessageBox.Show("Browser error: " + ex.Message); }
+        }
+
         void WireEngineEvents()
         {
             numHttpPort.ValueChanged += (s, e) => UpdateWebPortStatus();
@@ -608,8 +618,8 @@ namespace SimpleTroubleshooter
             cmbResponseMode.SelectedIndexChanged += (s, e) => { pnlCustomBody.Visible = cmbResponseMode.SelectedIndex > 0; };
             btnStartWeb.Click += (s, e) => StartWebAction();
             btnStopWeb.Click += (s, e) => StopWebAction();
-            btnOpenHttp.Click += (s, e) => { try { System.Diagnostics.Process.Start($"http://localhost:{_web.CurrentHttpPort}"); } catch (Exception ex) { MessageBox.Show("Browser error: " + ex.Message); } };
-            btnOpenHttps.Click += (s, e) => { try { System.Diagnostics.Process.Start($"https://localhost:{_web.CurrentHttpsPort}"); } catch (Exception ex) { MessageBox.Show("Browser error: " + ex.Message); } };
+            btnOpenHttp.Click += (s, e) => OpenUrl($"http://localhost:{_web.CurrentHttpPort}");
+            btnOpenHttps.Click += (s, e) => OpenUrl($"https://localhost:{_web.CurrentHttpsPort}");
             btnExportCert.Click += (s, e) => ExportCertAction();
             _web.LogMessage += (msg, isErr) => AppendWebLog(msg, isErr ? T.Red : Color.FromArgb(101, 109, 118));
             _web.RequestReceived += (req) =>
