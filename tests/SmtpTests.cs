@@ -121,6 +121,28 @@ namespace SimpleTroubleshooter.Tests
         }
 
         [Fact]
+        public async Task CancelEndsSendWaitingForSilentServer()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var cts = new CancellationTokenSource();
+                var engine = new SmtpClientEngine();
+                engine.TranscriptLine += (type, text) => { if (text.StartsWith("[TCP]")) cts.CancelAfter(200); };
+                var send = engine.SendTestEmailAsync(ToMock(((IPEndPoint)listener.LocalEndpoint).Port), cts.Token);
+                Assert.Same(send, await Task.WhenAny(send, Task.Delay(5000)));
+                var result = await send;
+                Assert.False(result.Success);
+                Assert.Equal(new OperationCanceledException(cts.Token).Message, result.Message);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public async Task FailuresEndInResultWithEngineMessage()
         {
             int port = TestPorts.Free();

@@ -314,8 +314,14 @@ namespace SimpleTroubleshooter
         {
             var sb = new StringBuilder();
             string line;
-            while ((line = await reader.ReadLineAsync()) != null)
+            while (true)
             {
+                var readTask = reader.ReadLineAsync();
+                await Task.WhenAny(readTask, Task.Delay(Timeout.Infinite, token));
+                token.ThrowIfCancellationRequested();
+                if ((line = await readTask) == null)
+                    break;
+
                 sb.AppendLine(line);
                 Log(TranscriptType.Received, "<-- " + line);
 
