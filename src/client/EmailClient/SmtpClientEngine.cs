@@ -314,10 +314,11 @@ namespace SimpleTroubleshooter
         {
             var sb = new StringBuilder();
             string line;
+            var cancelTask = Task.Delay(Timeout.Infinite, token);
             while (true)
             {
                 var readTask = reader.ReadLineAsync();
-                await Task.WhenAny(readTask, Task.Delay(Timeout.Infinite, token));
+                await Task.WhenAny(readTask, cancelTask);
                 token.ThrowIfCancellationRequested();
                 if ((line = await readTask) == null)
                     break;
