@@ -143,6 +143,67 @@ namespace SimpleTroubleshooter.Tests
         }
 
         [Fact]
+        public async Task SilentServerFailsAfterTimeout()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                foreach (var mode in new[] { SmtpSecurityMode.None, SmtpSecurityMode.SslTls })
+                {
+                    var p = ToMock(((IPEndPoint)listener.LocalEndpoint).Port);
+                    p.SecurityMode = mode;
+                    p.TimeoutSeconds = 1;
+                    var send = new SmtpClientEngine().SendTestEmailAsync(p, CancellationToken.None);
+                    Assert.Same(send, await Task.WhenAny(send, Task.Delay(5000)));
+                    Assert.False((await send).Success);
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task MockParsesEachMessageOfOneConnectionApart()
+        {
+            int port = TestPorts.Free();
+            var mock = new MockSmtpServer();
+            var received = new List<ReceivedEmail>();
+            mock.EmailReceived += email => { lock (received) received.Add(email); };
+            mock.Start(port);
+            try
+            {
+                using (var client = new TcpClient("127.0.0.1", port))
+                {
+                    var reader = new StreamReader(client.GetStream());
+                    var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+                    reader.ReadLine();
+                    foreach (string to in new[] { "first@local.test", "second@local.test" })
+                    {
+                        foreach (string command in new[] { "MAIL FROM:<a@local.test> SIZE=40", "RCPT TO:<" + to + ">", "DATA", "Subject: " + to + "\r\n\r\nbody\r\n." })
+                        {
+                            writer.WriteLine(command);
+                            reader.ReadLine();
+                        }
+                    }
+                    writer.WriteLine("QUIT");
+                    reader.ReadLine();
+                }
+                Assert.Equal(2, received.Count);
+                Assert.Equal("a@local.test", received[0].From);
+                Assert.Equal(new[] { "first@local.test" }, received[0].Recipients);
+                Assert.Equal("first@local.test", received[0].Subject);
+                Assert.Equal(new[] { "second@local.test" }, received[1].Recipients);
+            }
+            finally
+            {
+                mock.Stop();
+            }
+        }
+
+        [Fact]
         public async Task FailuresEndInResultWithEngineMessage()
         {
             int port = TestPorts.Free();

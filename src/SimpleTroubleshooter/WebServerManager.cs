@@ -225,8 +225,13 @@ namespace SimpleTroubleshooter
                         int length;
                         if (item.Headers.TryGetValue("Content-Length", out lengthValue) && int.TryParse(lengthValue, out length) && length > 0)
                         {
-                            char[] body = new char[length];
-                            raw.Append(body, 0, await reader.ReadBlockAsync(body, 0, length));
+                            char[] body = new char[Math.Min(length, 65536)];
+                            int read;
+                            while (length > 0 && (read = await reader.ReadBlockAsync(body, 0, Math.Min(length, body.Length))) > 0)
+                            {
+                                raw.Append(body, 0, read);
+                                length -= read;
+                            }
                         }
                         item.RawRequest = raw.ToString();
 

@@ -164,7 +164,7 @@ namespace SimpleTroubleshooter
                             }
                             else if (commandLine.StartsWith("MAIL FROM:", StringComparison.OrdinalIgnoreCase))
                             {
-                                string fromVal = commandLine.Substring(10).Trim(new char[] { '<', '>', ' ' });
+                                string fromVal = commandLine.Substring(10).Trim().Split(' ')[0].Trim(new char[] { '<', '>', ' ' });
                                 currentMessage.From = fromVal;
                                 await writer.WriteLineAsync("250 2.1.0 Ok");
                             }
@@ -211,6 +211,7 @@ namespace SimpleTroubleshooter
                                 {
                                     this.EmailReceived(currentMessage);
                                 }
+                                currentMessage = new ReceivedEmail { ReceivedAt = DateTime.Now, ClientEndPoint = endpoint };
                             }
                             else
                             {

@@ -88,7 +88,10 @@ namespace SimpleTroubleshooter
                             return errors == SslPolicyErrors.None;
                         });
 
-                    await sslStream.AuthenticateAsClientAsync(parameters.ServerHost);
+                    var handshakeTask = sslStream.AuthenticateAsClientAsync(parameters.ServerHost);
+                    if (await Task.WhenAny(handshakeTask, Task.Delay(parameters.TimeoutSeconds * 1000, cancellationToken)) != handshakeTask)
+                        throw new TimeoutException(string.Format("TLS handshake timed out after {0} seconds.", parameters.TimeoutSeconds));
+                    await handshakeTask;
                     tlsStopwatch.Stop();
                     result.TlsHandshakeTimeMs = tlsStopwatch.ElapsedMilliseconds;
                     result.TlsProtocol = sslStream.SslProtocol.ToString();
@@ -151,7 +154,10 @@ namespace SimpleTroubleshooter
                             return errors == SslPolicyErrors.None;
                         });
 
-                    await sslStream.AuthenticateAsClientAsync(parameters.ServerHost);
+                    var handshakeTask = sslStream.AuthenticateAsClientAsync(parameters.ServerHost);
+                    if (await Task.WhenAny(handshakeTask, Task.Delay(parameters.TimeoutSeconds * 1000, cancellationToken)) != handshakeTask)
+                        throw new TimeoutException(string.Format("TLS handshake timed out after {0} seconds.", parameters.TimeoutSeconds));
+                    await handshakeTask;
                     tlsStopwatch.Stop();
                     result.TlsHandshakeTimeMs = tlsStopwatch.ElapsedMilliseconds;
                     result.TlsProtocol = sslStream.SslProtocol.ToString();
@@ -314,12 +320,14 @@ namespace SimpleTroubleshooter
         {
             var sb = new StringBuilder();
             string line;
-            var cancelTask = Task.Delay(Timeout.Infinite, token);
+            var cancelTask = Task.Delay(reader.BaseStream.ReadTimeout, token);
             while (true)
             {
                 var readTask = reader.ReadLineAsync();
                 await Task.WhenAny(readTask, cancelTask);
                 token.ThrowIfCancellationRequested();
+                if (!readTask.IsCompleted)
+                    throw new TimeoutException(string.Format("No reply from the server within {0} seconds.", reader.BaseStream.ReadTimeout / 1000));
                 if ((line = await readTask) == null)
                     break;
 
