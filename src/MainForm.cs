@@ -269,7 +269,7 @@ namespace SimpleTroubleshooter
         }
 
         // =====================================================================
-        //  SMTP CLIENT — 6px splitters, sized layout
+        //  SMTP CLIENT
         // =====================================================================
         void BuildSmtpPage()
         {
@@ -416,7 +416,7 @@ namespace SimpleTroubleshooter
         }
 
         // =====================================================================
-        //  MOCK SMTP — 6px splitters
+        //  MOCK SMTP
         // =====================================================================
         void BuildMockPage()
         {
@@ -480,7 +480,7 @@ namespace SimpleTroubleshooter
         }
 
         // =====================================================================
-        //  NETWORK — 6px splitters
+        //  NETWORK
         // =====================================================================
         void BuildNetPage()
         {
