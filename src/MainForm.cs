@@ -213,11 +213,11 @@ namespace SimpleTroubleshooter
             var btnRow = T.Card(16);
             btnRow.Height = 62;
             btnRow.Dock = DockStyle.Top;
-            btnStartWeb = T.Btn("Start Server", T.Green, Color.White, T.GreenHover, 125, 32);
-            btnStopWeb = T.Btn("Stop Server", T.Red, Color.White, T.RedHover, 125, 32);
-            btnOpenHttp = T.BtnGhost("Open HTTP", 106, 32);
-            btnOpenHttps = T.BtnGhost("Open HTTPS", 106, 32);
-            btnExportCert = T.BtnGhost("Export Cert", 106, 32);
+            btnStartWeb = T.Btn("Start Server", T.Green, Color.White, T.GreenHover, 125, BTN_H);
+            btnStopWeb = T.Btn("Stop Server", T.Red, Color.White, T.RedHover, 125, BTN_H);
+            btnOpenHttp = T.BtnGhost("Open HTTP", 106, BTN_H);
+            btnOpenHttps = T.BtnGhost("Open HTTPS", 106, BTN_H);
+            btnExportCert = T.BtnGhost("Export Cert", 106, BTN_H);
             lblWebStatus = new Label { Text = "Stopped", AutoSize = true, Font = T.FSec, ForeColor = T.TextMuted };
             btnStopWeb.Enabled = btnOpenHttp.Enabled = btnOpenHttps.Enabled = false;
             int bx = COL_L;
@@ -375,8 +375,8 @@ namespace SimpleTroubleshooter
             var sendCard = T.Card(16);
             sendCard.Height = 62;
             sendCard.Dock = DockStyle.Top;
-            btnSend = T.Btn("Send Email", T.Blue, Color.White, T.BlueHover, 116, 32);
-            btnCancel = T.Btn("Cancel", T.Red, Color.White, T.RedHover, 84, 32);
+            btnSend = T.Btn("Send Email", T.Blue, Color.White, T.BlueHover, 116, BTN_H);
+            btnCancel = T.Btn("Cancel", T.Red, Color.White, T.RedHover, 84, BTN_H);
             btnCopyLog = T.BtnGhost("Copy log", 88, 28);
             btnClearLog = T.BtnGhost("Clear", 64, 28);
             btnSaveLog = T.BtnGhost("Save log", 84, 28);
@@ -429,9 +429,9 @@ namespace SimpleTroubleshooter
             var portLbl = new Label { Text = "Listen port:", Location = new Point(COL_L, 21), AutoSize = true, Font = T.FReg };
             numMockPort = Num(1, 65535, 2525, 78, new Point(100, 16));
 
-            btnStartMock = T.Btn("Start", T.Green, Color.White, T.GreenHover, 88, 32);
-            btnStopMock = T.Btn("Stop", T.Red, Color.White, T.RedHover, 88, 32);
-            btnSendToMock = T.BtnGhost("Send a test email", 148, 32);
+            btnStartMock = T.Btn("Start", T.Green, Color.White, T.GreenHover, 88, BTN_H);
+            btnStopMock = T.Btn("Stop", T.Red, Color.White, T.RedHover, 88, BTN_H);
+            btnSendToMock = T.BtnGhost("Send a test email", 148, BTN_H);
             btnStopMock.Enabled = false;
             lblMockStatus = new Label { AutoSize = true, Font = T.FSec, ForeColor = T.TextMuted };
 
@@ -495,7 +495,7 @@ namespace SimpleTroubleshooter
             txtTcpHost = new TextBox { Location = new Point(86, 36), Width = 240, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle, Text = "smtp.office365.com" };
             var portLbl = new Label { Text = "Port:", Location = new Point(340, 40), AutoSize = true, Font = T.FReg };
             numTcpPort = Num(1, 65535, 587, 74, new Point(374, 36));
-            btnTcpTest = T.Btn("Test TCP", T.Blue, Color.White, T.BlueHover, 96, 32);
+            btnTcpTest = T.Btn("Test TCP", T.Blue, Color.White, T.BlueHover, 96, BTN_H);
             btnTcpTest.Location = new Point(460, 36);
             lblTcpResult = new Label { Location = new Point(570, 40), AutoSize = true, Font = T.FSec };
 
@@ -621,7 +621,7 @@ namespace SimpleTroubleshooter
             btnOpenHttp.Click += (s, e) => OpenUrl($"http://localhost:{_web.CurrentHttpPort}");
             btnOpenHttps.Click += (s, e) => OpenUrl($"https://localhost:{_web.CurrentHttpsPort}");
             btnExportCert.Click += (s, e) => ExportCertAction();
-            _web.LogMessage += (msg, isErr) => AppendWebLog(msg, isErr ? T.Red : Color.FromArgb(101, 109, 118));
+            _web.LogMessage += (msg, isErr) => AppendWebLog(msg, isErr ? T.Red : T.TextMuted);
             _web.RequestReceived += (req) =>
             {
                 BeginInvoke(new Action(() =>
@@ -880,7 +880,7 @@ namespace SimpleTroubleshooter
 
         void AppendTranscript(TranscriptType type, string line)
         {
-            Color col = Color.FromArgb(201, 209, 217);
+            Color col = T.ConsoleFg;
             switch (type)
             {
                 case TranscriptType.Sent: col = Color.FromArgb(56, 189, 248); break;
