@@ -118,7 +118,7 @@ namespace SimpleTroubleshooter
             {
             }
 
-            using (TcpClient connection = client)
+            using (client)
             {
                 try
                 {

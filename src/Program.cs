@@ -88,12 +88,11 @@ namespace SimpleTroubleshooter
             };
             b.FlatAppearance.BorderSize = 0;
             if (w > 0) b.Width = w;
-            Color _bg = bg;
             b.MouseEnter   += (s, e) => { if (b.Enabled) b.BackColor = hover; };
-            b.MouseLeave   += (s, e) => { if (b.Enabled) b.BackColor = _bg;   };
+            b.MouseLeave   += (s, e) => { if (b.Enabled) b.BackColor = bg;    };
             b.EnabledChanged += (s,   e) =>
             {
-                b.BackColor = b.Enabled ? _bg : Color.FromArgb(203, 213, 225);
+                b.BackColor = b.Enabled ? bg : Color.FromArgb(203, 213, 225);
                 b.ForeColor = b.Enabled ? fg  : Color.FromArgb(148, 163, 184);
             };
             return b;

@@ -179,7 +179,7 @@ namespace SimpleTroubleshooter
             {
             }
 
-            using (TcpClient connection = client)
+            using (client)
             {
                 try
                 {
