@@ -764,8 +764,8 @@ namespace SimpleTroubleshooter
         void StartWebAction()
         {
             int hp = (int)numHttpPort.Value, sp = (int)numHttpsPort.Value;
-            bool en = chkHttp.Checked, eh = chkHttps.Checked;
-            if (!en && !eh) { MessageBox.Show("Enable at least HTTP or HTTPS.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Exclamation); return; }
+            bool enableHttp = chkHttp.Checked, enableHttps = chkHttps.Checked;
+            if (!enableHttp && !enableHttps) { MessageBox.Show("Enable at least HTTP or HTTPS.", "Notice", MessageBoxButtons.OK, MessageBoxIcon.Exclamation); return; }
             switch (cmbResponseMode.SelectedIndex)
             {
                 case 1: _web.ResponseMode = "CustomText"; break;
@@ -778,10 +778,10 @@ namespace SimpleTroubleshooter
             try
             {
                 btnStartWeb.Enabled = false;
-                _web.Start(hp, sp, en, eh, txtCertHost.Text.Trim());
-                btnStopWeb.Enabled = true; btnOpenHttp.Enabled = en; btnOpenHttps.Enabled = eh;
+                _web.Start(hp, sp, enableHttp, enableHttps, txtCertHost.Text.Trim());
+                btnStopWeb.Enabled = true; btnOpenHttp.Enabled = enableHttp; btnOpenHttps.Enabled = enableHttps;
                 chkHttp.Enabled = numHttpPort.Enabled = chkHttps.Enabled = numHttpsPort.Enabled = txtCertHost.Enabled = false;
-                string st = "Running: "; if (en) st += $"HTTP (:{hp}) "; if (eh) st += $"HTTPS (:{sp}) ";
+                string st = "Running: "; if (enableHttp) st += $"HTTP (:{hp}) "; if (enableHttps) st += $"HTTPS (:{sp}) ";
                 lblWebStatus.Text = st; lblWebStatus.ForeColor = T.Green;
                 SetStatus("Web server " + st);
             }
