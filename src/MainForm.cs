@@ -138,7 +138,7 @@ namespace SimpleTroubleshooter
             pnlSidebar.Controls.Add(lbl);
 
             // Status bar
-            lblStatus = new Label { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(235, 238, 242), ForeColor = T.TextMuted, Font = T.FSmall, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(ROW_G, 0, 0, 0) };
+            lblStatus = new Label { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(235, 238, 242), ForeColor = T.TextMuted, Font = T.FSmall, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(10, 0, 0, 0) };
 
             pnlContent = new Panel { Dock = DockStyle.Fill, BackColor = T.ContentBg, Padding = new Padding(20, 16, 20, ROW_G) };
 
@@ -280,7 +280,7 @@ namespace SimpleTroubleshooter
             cfgCard.Dock = DockStyle.Top;
             cfgCard.MinimumSize = new Size(0, 120);
 
-            var presetLbl = new Label { Text = "Quick preset:", Location = new Point(COL_L, COL_L), AutoSize = true, Font = T.FReg };
+            var presetLbl = new Label { Text = "Quick preset:", Location = new Point(COL_L, 14), AutoSize = true, Font = T.FReg };
             cmbPreset = new ComboBox { Location = new Point(115, ROW_G), Width = 240, Font = T.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
             cmbPreset.Items.AddRange(new object[] { "-- Select preset --", "Local Mock (2525)", "Localhost Relay :25", "STARTTLS :587", "SMTPS :465", "Office 365", "Gmail" });
             cmbPreset.SelectedIndex = 0;
@@ -331,9 +331,9 @@ namespace SimpleTroubleshooter
             mailCard.Dock = DockStyle.Top;
             mailCard.MinimumSize = new Size(0, 160);
 
-            var fromLbl = new Label { Text = "From:", Location = new Point(COL_L, COL_L), AutoSize = true, Font = T.FReg };
+            var fromLbl = new Label { Text = "From:", Location = new Point(COL_L, 14), AutoSize = true, Font = T.FReg };
             txtFrom = new TextBox { Location = new Point(76, ROW_G), Width = 224, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
-            var dnLbl = new Label { Text = "Display name:", Location = new Point(314, COL_L), AutoSize = true, Font = T.FReg };
+            var dnLbl = new Label { Text = "Display name:", Location = new Point(314, 14), AutoSize = true, Font = T.FReg };
             txtFromName = new TextBox { Location = new Point(408, ROW_G), Width = 190, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
 
             var toLbl = new Label { Text = "To:", Location = new Point(COL_L, 54), AutoSize = true, Font = T.FReg };
@@ -390,7 +390,7 @@ namespace SimpleTroubleshooter
             Place(sendCard, btnCopyLog, ref sx, 17); sx += 5;
             Place(sendCard, btnClearLog, ref sx, 17); sx += 5;
             Place(sendCard, btnSaveLog, ref sx, 17); sx += 18;
-            lblSendStatus.Location = new Point(sx, COL_L);
+            lblSendStatus.Location = new Point(sx, 14);
             sendCard.Controls.Add(lblSendStatus);
             lblMetrics.Location = new Point(sx, 38);
             sendCard.Controls.Add(lblMetrics);
@@ -508,7 +508,7 @@ namespace SimpleTroubleshooter
             portCard.Dock = DockStyle.Top;
             portCard.MinimumSize = new Size(0, 100);
 
-            var portHeader = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = T.PanelBg, Padding = new Padding(ROW_G, 7, 8, 0) };
+            var portHeader = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = T.PanelBg, Padding = new Padding(10, 7, 8, 0) };
             var portTitle = new Label { Text = "PORT AVAILABILITY", Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = T.TextMuted, Dock = DockStyle.Left, AutoSize = true };
             btnRefreshPorts = T.BtnGhost("Refresh", 78, 24); btnRefreshPorts.Dock = DockStyle.Right;
             portHeader.Controls.AddRange(new Control[] { btnRefreshPorts, portTitle });
@@ -529,7 +529,7 @@ namespace SimpleTroubleshooter
             var adapterCard = T.Card(0);
             adapterCard.Dock = DockStyle.Fill;
 
-            var adaptHeader = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = T.PanelBg, Padding = new Padding(ROW_G, 6, 0, 0) };
+            var adaptHeader = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = T.PanelBg, Padding = new Padding(10, 6, 0, 0) };
             var adaptTitle = new Label { Text = "NETWORK ADAPTERS", Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = T.TextMuted, Dock = DockStyle.Left, AutoSize = true };
             adaptHeader.Controls.Add(adaptTitle);
 
