@@ -88,10 +88,7 @@ namespace SimpleTroubleshooter
                             return errors == SslPolicyErrors.None;
                         });
 
-                    var handshakeTask = sslStream.AuthenticateAsClientAsync(parameters.ServerHost);
-                    if (await Task.WhenAny(handshakeTask, Task.Delay(parameters.TimeoutSeconds * 1000, cancellationToken)) != handshakeTask)
-                        throw new TimeoutException(string.Format("TLS handshake timed out after {0} seconds.", parameters.TimeoutSeconds));
-                    await handshakeTask;
+                    await AuthenticateAsClientAsync(sslStream, parameters, cancellationToken);
                     tlsStopwatch.Stop();
                     result.TlsHandshakeTimeMs = tlsStopwatch.ElapsedMilliseconds;
                     result.TlsProtocol = sslStream.SslProtocol.ToString();
@@ -154,10 +151,7 @@ namespace SimpleTroubleshooter
                             return errors == SslPolicyErrors.None;
                         });
 
-                    var handshakeTask = sslStream.AuthenticateAsClientAsync(parameters.ServerHost);
-                    if (await Task.WhenAny(handshakeTask, Task.Delay(parameters.TimeoutSeconds * 1000, cancellationToken)) != handshakeTask)
-                        throw new TimeoutException(string.Format("TLS handshake timed out after {0} seconds.", parameters.TimeoutSeconds));
-                    await handshakeTask;
+                    await AuthenticateAsClientAsync(sslStream, parameters, cancellationToken);
                     tlsStopwatch.Stop();
                     result.TlsHandshakeTimeMs = tlsStopwatch.ElapsedMilliseconds;
                     result.TlsProtocol = sslStream.SslProtocol.ToString();
@@ -295,6 +289,14 @@ namespace SimpleTroubleshooter
             }
 
             return result;
+        }
+
+        private static async Task AuthenticateAsClientAsync(SslStream sslStream, SmtpParameters parameters, CancellationToken token)
+        {
+            var handshakeTask = sslStream.AuthenticateAsClientAsync(parameters.ServerHost);
+            if (await Task.WhenAny(handshakeTask, Task.Delay(parameters.TimeoutSeconds * 1000, token)) != handshakeTask)
+                throw new TimeoutException(string.Format("TLS handshake timed out after {0} seconds.", parameters.TimeoutSeconds));
+            await handshakeTask;
         }
 
         private async Task<string> SendCommandAndReadResponseAsync(StreamWriter writer, StreamReader reader, string command, CancellationToken token, bool maskLog = false)
