@@ -570,9 +570,9 @@ namespace SimpleTroubleshooter
             string sub = tags?.Length > 1 ? tags[1] : "";
 
             var hdr = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = T.ContentBg };
-            var tl = new Label { Text = title, Font = T.FTitle, ForeColor = T.TextMain, AutoSize = true, Location = new Point(0, 4) };
-            var sub2 = new Label { Text = sub, Font = T.FSmall, ForeColor = T.TextMuted, AutoSize = true, Location = new Point(2, 30) };
-            hdr.Controls.AddRange(new Control[] { tl, sub2 });
+            var titleLbl = new Label { Text = title, Font = T.FTitle, ForeColor = T.TextMain, AutoSize = true, Location = new Point(0, 4) };
+            var subLbl = new Label { Text = sub, Font = T.FSmall, ForeColor = T.TextMuted, AutoSize = true, Location = new Point(2, 30) };
+            hdr.Controls.AddRange(new Control[] { titleLbl, subLbl });
             page.Controls.Add(hdr);
 
             _pageList.Add(page);
@@ -859,8 +859,8 @@ namespace SimpleTroubleshooter
             if (!string.IsNullOrWhiteSpace(txtHeaders.Text))
                 foreach (var line in txtHeaders.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    int col = line.IndexOf(':');
-                    if (col > 0) p.CustomHeaders.Add(new KeyValuePair<string, string>(line.Substring(0, col).Trim(), line.Substring(col + 1).Trim()));
+                    int colon = line.IndexOf(':');
+                    if (colon > 0) p.CustomHeaders.Add(new KeyValuePair<string, string>(line.Substring(0, colon).Trim(), line.Substring(colon + 1).Trim()));
                 }
             btnSend.Enabled = false; btnCancel.Enabled = true;
             lblSendStatus.Text = $"Sending to {p.ServerHost}:{p.ServerPort}..."; lblSendStatus.ForeColor = T.Orange;
