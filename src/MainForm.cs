@@ -76,7 +76,7 @@ namespace SimpleTroubleshooter
             Text = "SimpleTroubleshooter v2";
             Size = new Size(1280, 800); MinimumSize = new Size(1024, 640);
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = T.ContentBg; Font = T.FReg;
+            BackColor = Theme.ContentBg; Font = Theme.FReg;
 
             BuildShell();
             BuildWebPage();
@@ -103,11 +103,11 @@ namespace SimpleTroubleshooter
 
         void BuildShell()
         {
-            pnlSidebar = new Panel { Dock = DockStyle.Left, Width = 195, BackColor = T.SidebarBg };
+            pnlSidebar = new Panel { Dock = DockStyle.Left, Width = 195, BackColor = Theme.SidebarBg };
             var lbl = new Label
             {
                 Text = "SimpleTool", Font = new Font("Segoe UI", 12f, FontStyle.Bold),
-                ForeColor = Color.White, BackColor = T.SidebarBg, Dock = DockStyle.Top,
+                ForeColor = Color.White, BackColor = Theme.SidebarBg, Dock = DockStyle.Top,
                 Height = 58, TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(18, 0, 0, 0)
             };
@@ -121,14 +121,14 @@ namespace SimpleTroubleshooter
                 var btn = new Button
                 {
                     Text = names[i], Dock = DockStyle.Top, Height = 50,
-                    FlatStyle = FlatStyle.Flat, BackColor = T.SidebarBg, ForeColor = T.SidebarText,
+                    FlatStyle = FlatStyle.Flat, BackColor = Theme.SidebarBg, ForeColor = Theme.SidebarText,
                     Font = new Font("Segoe UI", 9.5f, FontStyle.Regular),
                     Cursor = Cursors.Hand,
                     TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(22, 0, 0, 0),
                     UseMnemonic = false
                 };
                 btn.FlatAppearance.BorderSize = 0;
-                btn.FlatAppearance.MouseOverBackColor = T.SidebarHover;
+                btn.FlatAppearance.MouseOverBackColor = Theme.SidebarHover;
                 btn.Click += (s, e) => SetNav(idx);
                 _navBtns[i] = btn;
                 pnlSidebar.Controls.Add(btn);
@@ -138,9 +138,9 @@ namespace SimpleTroubleshooter
             pnlSidebar.Controls.Add(lbl);
 
             // Status bar
-            lblStatus = new Label { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(235, 238, 242), ForeColor = T.TextMuted, Font = T.FSmall, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(10, 0, 0, 0) };
+            lblStatus = new Label { Dock = DockStyle.Bottom, Height = 26, BackColor = Color.FromArgb(235, 238, 242), ForeColor = Theme.TextMuted, Font = Theme.FSmall, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(10, 0, 0, 0) };
 
-            pnlContent = new Panel { Dock = DockStyle.Fill, BackColor = T.ContentBg, Padding = new Padding(20, 16, 20, ROW_G) };
+            pnlContent = new Panel { Dock = DockStyle.Fill, BackColor = Theme.ContentBg, Padding = new Padding(20, 16, 20, ROW_G) };
 
             Controls.Add(pnlContent);
             Controls.Add(pnlSidebar);
@@ -152,8 +152,8 @@ namespace SimpleTroubleshooter
             for (int i = 0; i < _navBtns.Length; i++)
             {
                 bool active = i == idx;
-                _navBtns[i].BackColor = active ? T.SidebarActive : T.SidebarBg;
-                _navBtns[i].ForeColor = active ? T.SidebarTextActive : T.SidebarText;
+                _navBtns[i].BackColor = active ? Theme.SidebarActive : Theme.SidebarBg;
+                _navBtns[i].ForeColor = active ? Theme.SidebarTextActive : Theme.SidebarText;
                 _navBtns[i].Font = active ? new Font("Segoe UI", 9.5f, FontStyle.Bold) : new Font("Segoe UI", 9.5f, FontStyle.Regular);
             }
             foreach (var p in _pages) p.Visible = false;
@@ -167,36 +167,36 @@ namespace SimpleTroubleshooter
         {
             var page = MakePage("Web Server", "HTTP && HTTPS listener with self-signed certificate");
 
-            var cfgCard = T.Card(16);
+            var cfgCard = Theme.Card(16);
             cfgCard.Height = 250;
             cfgCard.Dock = DockStyle.Top;
             cfgCard.MinimumSize = new Size(0, 120);
             var cfgTitle = SLabel("Configuration"); cfgTitle.Location = new Point(COL_L, ROW_G); cfgTitle.Width = 600; cfgTitle.Dock = DockStyle.None;
 
-            chkHttp = new CheckBox { Text = "Enable HTTP", Checked = true, Location = new Point(COL_L, 38), AutoSize = true, Font = T.FReg, UseMnemonic = false };
-            var httpPortLbl = new Label { Text = "Port:", Location = new Point(160, 42), AutoSize = true, Font = T.FReg };
+            chkHttp = new CheckBox { Text = "Enable HTTP", Checked = true, Location = new Point(COL_L, 38), AutoSize = true, Font = Theme.FReg, UseMnemonic = false };
+            var httpPortLbl = new Label { Text = "Port:", Location = new Point(160, 42), AutoSize = true, Font = Theme.FReg };
             numHttpPort = Num(1, 65535, 80, 80, new Point(200, 38));
-            lblHttpSt = new Label { Location = new Point(292, 42), AutoSize = true, Font = T.FSmall };
+            lblHttpSt = new Label { Location = new Point(292, 42), AutoSize = true, Font = Theme.FSmall };
 
-            chkHttps = new CheckBox { Text = "Enable HTTPS", Checked = true, Location = new Point(COL_L, 82), AutoSize = true, Font = T.FReg, UseMnemonic = false };
-            var httpsPortLbl = new Label { Text = "Port:", Location = new Point(160, 86), AutoSize = true, Font = T.FReg };
+            chkHttps = new CheckBox { Text = "Enable HTTPS", Checked = true, Location = new Point(COL_L, 82), AutoSize = true, Font = Theme.FReg, UseMnemonic = false };
+            var httpsPortLbl = new Label { Text = "Port:", Location = new Point(160, 86), AutoSize = true, Font = Theme.FReg };
             numHttpsPort = Num(1, 65535, 443, 80, new Point(200, 82));
-            lblHttpsSt = new Label { Location = new Point(292, 86), AutoSize = true, Font = T.FSmall };
+            lblHttpsSt = new Label { Location = new Point(292, 86), AutoSize = true, Font = Theme.FSmall };
 
-            var certHostLbl = new Label { Text = "Cert hostname:", Location = new Point(COL_L, 128), AutoSize = true, Font = T.FReg };
-            txtCertHost = new TextBox { Text = "localhost", Location = new Point(120, 125), Width = 180, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var certHostLbl = new Label { Text = "Cert hostname:", Location = new Point(COL_L, 128), AutoSize = true, Font = Theme.FReg };
+            txtCertHost = new TextBox { Text = "localhost", Location = new Point(120, 125), Width = 180, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
 
-            var modeLbl = new Label { Text = "Response mode:", Location = new Point(COL_L, 172), AutoSize = true, Font = T.FReg };
-            cmbResponseMode = new ComboBox { Location = new Point(120, 168), Width = 175, Font = T.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
+            var modeLbl = new Label { Text = "Response mode:", Location = new Point(COL_L, 172), AutoSize = true, Font = Theme.FReg };
+            cmbResponseMode = new ComboBox { Location = new Point(120, 168), Width = 175, Font = Theme.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
             cmbResponseMode.Items.AddRange(new object[] { "Default (200 OK)", "Custom Text", "Custom JSON", "Custom HTML" });
             cmbResponseMode.SelectedIndex = 0;
 
-            var statusLbl = new Label { Text = "Status code:", Location = new Point(314, 172), AutoSize = true, Font = T.FReg };
+            var statusLbl = new Label { Text = "Status code:", Location = new Point(314, 172), AutoSize = true, Font = Theme.FReg };
             numStatusCode = Num(100, 599, 200, 72, new Point(404, 168));
 
             pnlCustomBody = new Panel { Location = new Point(COL_L, 210), Width = 560, Height = 32, Visible = false };
-            var bodyLbl = new Label { Text = "Custom body:", Location = new Point(0, 6), AutoSize = true, Font = T.FReg };
-            txtCustomBody = new TextBox { Location = new Point(100, 2), Width = 450, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var bodyLbl = new Label { Text = "Custom body:", Location = new Point(0, 6), AutoSize = true, Font = Theme.FReg };
+            txtCustomBody = new TextBox { Location = new Point(100, 2), Width = 450, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
             pnlCustomBody.Controls.AddRange(new Control[] { bodyLbl, txtCustomBody });
 
             cfgCard.Controls.AddRange(new Control[] {
@@ -207,18 +207,18 @@ namespace SimpleTroubleshooter
                 pnlCustomBody
             });
 
-            var splitter = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = T.PanelBorder, MinSize = 100, MinExtra = 80, Cursor = Cursors.HSplit };
+            var splitter = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = Theme.PanelBorder, MinSize = 100, MinExtra = 80, Cursor = Cursors.HSplit };
 
             // Button bar on its own card row
-            var btnRow = T.Card(16);
+            var btnRow = Theme.Card(16);
             btnRow.Height = 62;
             btnRow.Dock = DockStyle.Top;
-            btnStartWeb = T.Btn("Start Server", T.Green, Color.White, T.GreenHover, 125, BTN_H);
-            btnStopWeb = T.Btn("Stop Server", T.Red, Color.White, T.RedHover, 125, BTN_H);
-            btnOpenHttp = T.BtnGhost("Open HTTP", 106, BTN_H);
-            btnOpenHttps = T.BtnGhost("Open HTTPS", 106, BTN_H);
-            btnExportCert = T.BtnGhost("Export Cert", 106, BTN_H);
-            lblWebStatus = new Label { Text = "Stopped", AutoSize = true, Font = T.FSec, ForeColor = T.TextMuted };
+            btnStartWeb = Theme.Btn("Start Server", Theme.Green, Color.White, Theme.GreenHover, 125, BTN_H);
+            btnStopWeb = Theme.Btn("Stop Server", Theme.Red, Color.White, Theme.RedHover, 125, BTN_H);
+            btnOpenHttp = Theme.BtnGhost("Open HTTP", 106, BTN_H);
+            btnOpenHttps = Theme.BtnGhost("Open HTTPS", 106, BTN_H);
+            btnExportCert = Theme.BtnGhost("Export Cert", 106, BTN_H);
+            lblWebStatus = new Label { Text = "Stopped", AutoSize = true, Font = Theme.FSec, ForeColor = Theme.TextMuted };
             btnStopWeb.Enabled = btnOpenHttp.Enabled = btnOpenHttps.Enabled = false;
             int bx = COL_L;
             Place(btnRow, btnStartWeb, ref bx, 15); bx += 8;
@@ -230,29 +230,29 @@ namespace SimpleTroubleshooter
             btnRow.Controls.Add(lblWebStatus);
 
             // Panel divider
-            var div = new Panel { Height = 8, Dock = DockStyle.Top, BackColor = T.ContentBg };
+            var div = new Panel { Height = 8, Dock = DockStyle.Top, BackColor = Theme.ContentBg };
 
             // Requests + log area
-            var logArea = T.Card(0);
+            var logArea = Theme.Card(0);
             logArea.Dock = DockStyle.Fill;
 
             lvRequests = new ListView
             {
                 Dock = DockStyle.Left, Width = 580,
-                View = View.Details, FullRowSelect = true, GridLines = false, Font = T.FSmall,
-                BackColor = T.PanelBg, ForeColor = T.TextMain, BorderStyle = BorderStyle.None
+                View = View.Details, FullRowSelect = true, GridLines = false, Font = Theme.FSmall,
+                BackColor = Theme.PanelBg, ForeColor = Theme.TextMain, BorderStyle = BorderStyle.None
             };
             lvRequests.Columns.Add("Time", 68); lvRequests.Columns.Add("Proto", 52);
             lvRequests.Columns.Add("Client", 118); lvRequests.Columns.Add("Method", 58);
             lvRequests.Columns.Add("Path", 140); lvRequests.Columns.Add("Status", 52);
             lvRequests.Columns.Add("ms", 44); lvRequests.Columns.Add("TLS", 40);
 
-            var splitter2 = new Splitter { Dock = DockStyle.Left, Width = SPLITTER_W, BackColor = T.PanelBorder, MinSize = 200, MinExtra = 200, Cursor = Cursors.VSplit };
+            var splitter2 = new Splitter { Dock = DockStyle.Left, Width = SPLITTER_W, BackColor = Theme.PanelBorder, MinSize = 200, MinExtra = 200, Cursor = Cursors.VSplit };
 
             rtbWebLog = new RichTextBox
             {
-                Dock = DockStyle.Fill, BackColor = T.ConsoleBg, ForeColor = T.ConsoleFg,
-                Font = T.FMonoSm, ReadOnly = true, BorderStyle = BorderStyle.None, WordWrap = false
+                Dock = DockStyle.Fill, BackColor = Theme.ConsoleBg, ForeColor = Theme.ConsoleFg,
+                Font = Theme.FMonoSm, ReadOnly = true, BorderStyle = BorderStyle.None, WordWrap = false
             };
 
             logArea.Controls.Add(rtbWebLog);
@@ -275,45 +275,45 @@ namespace SimpleTroubleshooter
         {
             var page = MakePage("SMTP Client", "Test email delivery with raw protocol transcript");
 
-            var cfgCard = T.Card(16);
+            var cfgCard = Theme.Card(16);
             cfgCard.Height = 232;
             cfgCard.Dock = DockStyle.Top;
             cfgCard.MinimumSize = new Size(0, 120);
 
-            var presetLbl = new Label { Text = "Quick preset:", Location = new Point(COL_L, 14), AutoSize = true, Font = T.FReg };
-            cmbPreset = new ComboBox { Location = new Point(115, ROW_G), Width = 240, Font = T.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
+            var presetLbl = new Label { Text = "Quick preset:", Location = new Point(COL_L, 14), AutoSize = true, Font = Theme.FReg };
+            cmbPreset = new ComboBox { Location = new Point(115, ROW_G), Width = 240, Font = Theme.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
             cmbPreset.Items.AddRange(new object[] { "-- Select preset --", "Local Mock (2525)", "Localhost Relay :25", "STARTTLS :587", "SMTPS :465", "Office 365", "Gmail" });
             cmbPreset.SelectedIndex = 0;
 
-            var hostLbl = new Label { Text = "SMTP host:", Location = new Point(COL_L, 56), AutoSize = true, Font = T.FReg };
-            txtSmtpHost = new TextBox { Location = new Point(100, 52), Width = 230, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
-            var portLbl = new Label { Text = "Port:", Location = new Point(342, 56), AutoSize = true, Font = T.FReg };
+            var hostLbl = new Label { Text = "SMTP host:", Location = new Point(COL_L, 56), AutoSize = true, Font = Theme.FReg };
+            txtSmtpHost = new TextBox { Location = new Point(100, 52), Width = 230, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var portLbl = new Label { Text = "Port:", Location = new Point(342, 56), AutoSize = true, Font = Theme.FReg };
             numSmtpPort = Num(1, 65535, 25, 70, new Point(377, 52));
 
-            btnTestPort = T.BtnGhost("Test port", 88, 28);
+            btnTestPort = Theme.BtnGhost("Test port", 88, 28);
             btnTestPort.Location = new Point(458, 52);
-            lblPortResult = new Label { Location = new Point(556, 56), AutoSize = true, Font = T.FSmall };
+            lblPortResult = new Label { Location = new Point(556, 56), AutoSize = true, Font = Theme.FSmall };
 
-            var secLbl = new Label { Text = "Security:", Location = new Point(COL_L, 98), AutoSize = true, Font = T.FReg };
-            cmbSecurity = new ComboBox { Location = new Point(100, 94), Width = 155, Font = T.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
+            var secLbl = new Label { Text = "Security:", Location = new Point(COL_L, 98), AutoSize = true, Font = Theme.FReg };
+            cmbSecurity = new ComboBox { Location = new Point(100, 94), Width = 155, Font = Theme.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
             cmbSecurity.Items.AddRange(new object[] { "Auto-detect", "None (Plain)", "STARTTLS", "SSL/TLS (SMTPS)" });
             cmbSecurity.SelectedIndex = 0;
-            chkIgnoreCert = new CheckBox { Text = "Ignore cert errors", Location = new Point(268, 98), AutoSize = true, Font = T.FSmall, UseMnemonic = false };
+            chkIgnoreCert = new CheckBox { Text = "Ignore cert errors", Location = new Point(268, 98), AutoSize = true, Font = Theme.FSmall, UseMnemonic = false };
 
-            var toutLbl = new Label { Text = "Timeout (s):", Location = new Point(440, 98), AutoSize = true, Font = T.FSmall };
+            var toutLbl = new Label { Text = "Timeout (s):", Location = new Point(440, 98), AutoSize = true, Font = Theme.FSmall };
             numTimeout = Num(1, 120, 30, 58, new Point(524, 94));
 
-            chkAuth = new CheckBox { Text = "Require Authentication", Location = new Point(COL_L, 138), AutoSize = true, Font = T.FSec, UseMnemonic = false };
+            chkAuth = new CheckBox { Text = "Require Authentication", Location = new Point(COL_L, 138), AutoSize = true, Font = Theme.FSec, UseMnemonic = false };
             pnlAuthFields = new Panel { Location = new Point(COL_L, 174), Width = 820, Height = 44 };
-            var meLbl = new Label { Text = "Method:", Location = new Point(0, 8), AutoSize = true, Font = T.FReg };
-            cmbAuthType = new ComboBox { Location = new Point(62, 4), Width = 118, Font = T.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
+            var meLbl = new Label { Text = "Method:", Location = new Point(0, 8), AutoSize = true, Font = Theme.FReg };
+            cmbAuthType = new ComboBox { Location = new Point(62, 4), Width = 118, Font = Theme.FReg, DropDownStyle = ComboBoxStyle.DropDownList };
             cmbAuthType.Items.AddRange(new object[] { "Auto", "LOGIN", "PLAIN" });
             cmbAuthType.SelectedIndex = 0;
-            var usrLbl = new Label { Text = "User:", Location = new Point(194, 8), AutoSize = true, Font = T.FReg };
-            txtUser = new TextBox { Location = new Point(232, 4), Width = 185, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
-            var pwdLbl = new Label { Text = "Password:", Location = new Point(430, 8), AutoSize = true, Font = T.FReg };
-            txtPass = new TextBox { Location = new Point(504, 4), Width = 185, Font = T.FReg, UseSystemPasswordChar = true, BorderStyle = BorderStyle.FixedSingle };
-            chkShowPass = new CheckBox { Text = "Show", Location = new Point(698, 8), AutoSize = true, Font = T.FSmall, UseMnemonic = false };
+            var usrLbl = new Label { Text = "User:", Location = new Point(194, 8), AutoSize = true, Font = Theme.FReg };
+            txtUser = new TextBox { Location = new Point(232, 4), Width = 185, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var pwdLbl = new Label { Text = "Password:", Location = new Point(430, 8), AutoSize = true, Font = Theme.FReg };
+            txtPass = new TextBox { Location = new Point(504, 4), Width = 185, Font = Theme.FReg, UseSystemPasswordChar = true, BorderStyle = BorderStyle.FixedSingle };
+            chkShowPass = new CheckBox { Text = "Show", Location = new Point(698, 8), AutoSize = true, Font = Theme.FSmall, UseMnemonic = false };
             pnlAuthFields.Controls.AddRange(new Control[] { meLbl, cmbAuthType, usrLbl, txtUser, pwdLbl, txtPass, chkShowPass });
             pnlAuthFields.Enabled = false;
 
@@ -323,43 +323,43 @@ namespace SimpleTroubleshooter
             });
 
             // Divider 1
-            var splitter1 = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = T.PanelBorder, MinSize = 120, MinExtra = 160, Cursor = Cursors.HSplit };
+            var splitter1 = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = Theme.PanelBorder, MinSize = 120, MinExtra = 160, Cursor = Cursors.HSplit };
 
             // Compose area wrapped in a card so it doesn't bleed into message area
-            var mailCard = T.Card(16);
+            var mailCard = Theme.Card(16);
             mailCard.Height = 280;
             mailCard.Dock = DockStyle.Top;
             mailCard.MinimumSize = new Size(0, 160);
 
-            var fromLbl = new Label { Text = "From:", Location = new Point(COL_L, 14), AutoSize = true, Font = T.FReg };
-            txtFrom = new TextBox { Location = new Point(76, ROW_G), Width = 224, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
-            var dnLbl = new Label { Text = "Display name:", Location = new Point(314, 14), AutoSize = true, Font = T.FReg };
-            txtFromName = new TextBox { Location = new Point(408, ROW_G), Width = 190, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var fromLbl = new Label { Text = "From:", Location = new Point(COL_L, 14), AutoSize = true, Font = Theme.FReg };
+            txtFrom = new TextBox { Location = new Point(76, ROW_G), Width = 224, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var dnLbl = new Label { Text = "Display name:", Location = new Point(314, 14), AutoSize = true, Font = Theme.FReg };
+            txtFromName = new TextBox { Location = new Point(408, ROW_G), Width = 190, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
 
-            var toLbl = new Label { Text = "To:", Location = new Point(COL_L, 54), AutoSize = true, Font = T.FReg };
-            txtTo = new TextBox { Location = new Point(76, 50), Width = 522, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
-            var ccLbl = new Label { Text = "Cc:", Location = new Point(COL_L, 94), AutoSize = true, Font = T.FReg };
-            txtCc = new TextBox { Location = new Point(76, 90), Width = 224, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
-            var bccLbl = new Label { Text = "Bcc:", Location = new Point(314, 94), AutoSize = true, Font = T.FReg };
-            txtBcc = new TextBox { Location = new Point(356, 90), Width = 242, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle };
-            var subjLbl = new Label { Text = "Subject:", Location = new Point(COL_L, 134), AutoSize = true, Font = T.FReg };
-            txtSubject = new TextBox { Location = new Point(76, 130), Width = 522, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle, Text = "Test email from SimpleTroubleshooter v2" };
+            var toLbl = new Label { Text = "To:", Location = new Point(COL_L, 54), AutoSize = true, Font = Theme.FReg };
+            txtTo = new TextBox { Location = new Point(76, 50), Width = 522, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var ccLbl = new Label { Text = "Cc:", Location = new Point(COL_L, 94), AutoSize = true, Font = Theme.FReg };
+            txtCc = new TextBox { Location = new Point(76, 90), Width = 224, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var bccLbl = new Label { Text = "Bcc:", Location = new Point(314, 94), AutoSize = true, Font = Theme.FReg };
+            txtBcc = new TextBox { Location = new Point(356, 90), Width = 242, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle };
+            var subjLbl = new Label { Text = "Subject:", Location = new Point(COL_L, 134), AutoSize = true, Font = Theme.FReg };
+            txtSubject = new TextBox { Location = new Point(76, 130), Width = 522, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle, Text = "Test email from SimpleTroubleshooter v2" };
 
-            rbPlain = new RadioButton { Text = "Plain text", Location = new Point(76, 168), AutoSize = true, Checked = true, Font = T.FReg, UseMnemonic = false };
-            rbHtml = new RadioButton { Text = "HTML", Location = new Point(188, 168), AutoSize = true, Font = T.FReg, UseMnemonic = false };
-            var bodyLbl = new Label { Text = "Body:", Location = new Point(COL_L, 198), AutoSize = true, Font = T.FReg };
-            txtBody = new TextBox { Location = new Point(76, 194), Width = 522, Height = 68, Multiline = true, ScrollBars = ScrollBars.Vertical, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle, Text = "Hello,\r\n\r\nThis is a test email sent by SimpleTroubleshooter v2." };
+            rbPlain = new RadioButton { Text = "Plain text", Location = new Point(76, 168), AutoSize = true, Checked = true, Font = Theme.FReg, UseMnemonic = false };
+            rbHtml = new RadioButton { Text = "HTML", Location = new Point(188, 168), AutoSize = true, Font = Theme.FReg, UseMnemonic = false };
+            var bodyLbl = new Label { Text = "Body:", Location = new Point(COL_L, 198), AutoSize = true, Font = Theme.FReg };
+            txtBody = new TextBox { Location = new Point(76, 194), Width = 522, Height = 68, Multiline = true, ScrollBars = ScrollBars.Vertical, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle, Text = "Hello,\r\n\r\nThis is a test email sent by SimpleTroubleshooter v2." };
 
-            var attLbl = new Label { Text = "Attach:", Location = new Point(COL_L, 276), AutoSize = true, Font = T.FReg };
-            lbAttach = new ListBox { Location = new Point(76, 270), Width = 330, Height = 24, Font = T.FSmall, BorderStyle = BorderStyle.FixedSingle, SelectionMode = SelectionMode.One, HorizontalScrollbar = true };
-            btnAddAttach = T.BtnGhost("Add", 56, 24);
+            var attLbl = new Label { Text = "Attach:", Location = new Point(COL_L, 276), AutoSize = true, Font = Theme.FReg };
+            lbAttach = new ListBox { Location = new Point(76, 270), Width = 330, Height = 24, Font = Theme.FSmall, BorderStyle = BorderStyle.FixedSingle, SelectionMode = SelectionMode.One, HorizontalScrollbar = true };
+            btnAddAttach = Theme.BtnGhost("Add", 56, 24);
             btnAddAttach.Location = new Point(414, 270);
-            btnRemoveAttach = T.BtnGhost("Remove", 72, 24);
+            btnRemoveAttach = Theme.BtnGhost("Remove", 72, 24);
             btnRemoveAttach.Location = new Point(476, 270);
-            lblAttCount = new Label { Location = new Point(556, 274), AutoSize = true, Font = T.FSmall, ForeColor = T.TextMuted };
+            lblAttCount = new Label { Location = new Point(556, 274), AutoSize = true, Font = Theme.FSmall, ForeColor = Theme.TextMuted };
 
-            var hdrLbl = new Label { Text = "Custom headers:", Location = new Point(622, ROW_G), AutoSize = true, Font = T.FSmall, ForeColor = T.TextMuted };
-            txtHeaders = new TextBox { Location = new Point(622, 30), Width = 220, Height = 264, Multiline = true, ScrollBars = ScrollBars.Vertical, Font = T.FMonoSm, BorderStyle = BorderStyle.FixedSingle, ForeColor = T.TextMuted, Text = "X-Mailer: SimpleTroubleshooter/2.0" };
+            var hdrLbl = new Label { Text = "Custom headers:", Location = new Point(622, ROW_G), AutoSize = true, Font = Theme.FSmall, ForeColor = Theme.TextMuted };
+            txtHeaders = new TextBox { Location = new Point(622, 30), Width = 220, Height = 264, Multiline = true, ScrollBars = ScrollBars.Vertical, Font = Theme.FMonoSm, BorderStyle = BorderStyle.FixedSingle, ForeColor = Theme.TextMuted, Text = "X-Mailer: SimpleTroubleshooter/2.0" };
 
             mailCard.Controls.AddRange(new Control[] {
                 fromLbl, txtFrom, dnLbl, txtFromName,
@@ -369,20 +369,20 @@ namespace SimpleTroubleshooter
             });
 
             // Divider 2
-            var splitter2 = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = T.PanelBorder, MinSize = 120, MinExtra = 100, Cursor = Cursors.HSplit };
+            var splitter2 = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = Theme.PanelBorder, MinSize = 120, MinExtra = 100, Cursor = Cursors.HSplit };
 
             // Send + transcript area
-            var sendCard = T.Card(16);
+            var sendCard = Theme.Card(16);
             sendCard.Height = 62;
             sendCard.Dock = DockStyle.Top;
-            btnSend = T.Btn("Send Email", T.Blue, Color.White, T.BlueHover, 116, BTN_H);
-            btnCancel = T.Btn("Cancel", T.Red, Color.White, T.RedHover, 84, BTN_H);
-            btnCopyLog = T.BtnGhost("Copy log", 88, 28);
-            btnClearLog = T.BtnGhost("Clear", 64, 28);
-            btnSaveLog = T.BtnGhost("Save log", 84, 28);
+            btnSend = Theme.Btn("Send Email", Theme.Blue, Color.White, Theme.BlueHover, 116, BTN_H);
+            btnCancel = Theme.Btn("Cancel", Theme.Red, Color.White, Theme.RedHover, 84, BTN_H);
+            btnCopyLog = Theme.BtnGhost("Copy log", 88, 28);
+            btnClearLog = Theme.BtnGhost("Clear", 64, 28);
+            btnSaveLog = Theme.BtnGhost("Save log", 84, 28);
             btnCancel.Enabled = false;
-            lblSendStatus = new Label { AutoSize = true, Font = T.FSec, ForeColor = T.TextMuted };
-            lblMetrics = new Label { AutoSize = true, Font = T.FSmall, ForeColor = T.TextMuted };
+            lblSendStatus = new Label { AutoSize = true, Font = Theme.FSec, ForeColor = Theme.TextMuted };
+            lblMetrics = new Label { AutoSize = true, Font = Theme.FSmall, ForeColor = Theme.TextMuted };
 
             int sx = COL_L;
             Place(sendCard, btnSend, ref sx, 15); sx += 8;
@@ -396,12 +396,12 @@ namespace SimpleTroubleshooter
             sendCard.Controls.Add(lblMetrics);
 
             // Transcript area in card
-            var areaCard = T.Card(0);
+            var areaCard = Theme.Card(0);
             areaCard.Dock = DockStyle.Fill;
             rtbTranscript = new RichTextBox
             {
-                Dock = DockStyle.Fill, BackColor = T.ConsoleBg, ForeColor = T.ConsoleFg,
-                Font = T.FMono, ReadOnly = true, BorderStyle = BorderStyle.None, WordWrap = false
+                Dock = DockStyle.Fill, BackColor = Theme.ConsoleBg, ForeColor = Theme.ConsoleFg,
+                Font = Theme.FMono, ReadOnly = true, BorderStyle = BorderStyle.None, WordWrap = false
             };
             areaCard.Controls.Add(rtbTranscript);
 
@@ -422,18 +422,18 @@ namespace SimpleTroubleshooter
         {
             var page = MakePage("Mock SMTP Server", "Capture inbound SMTP connections without external mail service");
 
-            var bar = T.Card(16);
+            var bar = Theme.Card(16);
             bar.Height = 62;
             bar.Dock = DockStyle.Top;
 
-            var portLbl = new Label { Text = "Listen port:", Location = new Point(COL_L, 21), AutoSize = true, Font = T.FReg };
+            var portLbl = new Label { Text = "Listen port:", Location = new Point(COL_L, 21), AutoSize = true, Font = Theme.FReg };
             numMockPort = Num(1, 65535, 2525, 78, new Point(100, 16));
 
-            btnStartMock = T.Btn("Start", T.Green, Color.White, T.GreenHover, 88, BTN_H);
-            btnStopMock = T.Btn("Stop", T.Red, Color.White, T.RedHover, 88, BTN_H);
-            btnSendToMock = T.BtnGhost("Send a test email", 148, BTN_H);
+            btnStartMock = Theme.Btn("Start", Theme.Green, Color.White, Theme.GreenHover, 88, BTN_H);
+            btnStopMock = Theme.Btn("Stop", Theme.Red, Color.White, Theme.RedHover, 88, BTN_H);
+            btnSendToMock = Theme.BtnGhost("Send a test email", 148, BTN_H);
             btnStopMock.Enabled = false;
-            lblMockStatus = new Label { AutoSize = true, Font = T.FSec, ForeColor = T.TextMuted };
+            lblMockStatus = new Label { AutoSize = true, Font = Theme.FSec, ForeColor = Theme.TextMuted };
 
             int mx = 190;
             Place(bar, btnStartMock, ref mx, 15); mx += 8;
@@ -442,28 +442,28 @@ namespace SimpleTroubleshooter
             lblMockStatus.Location = new Point(mx, 21);
             bar.Controls.AddRange(new Control[] { portLbl, numMockPort, lblMockStatus });
 
-            var div = new Panel { Height = 8, Dock = DockStyle.Top, BackColor = T.ContentBg };
+            var div = new Panel { Height = 8, Dock = DockStyle.Top, BackColor = Theme.ContentBg };
 
-            var contentArea = T.Card(0);
+            var contentArea = Theme.Card(0);
             contentArea.Dock = DockStyle.Fill;
 
             lvMockMails = new ListView
             {
                 Dock = DockStyle.Left, Width = 490,
-                View = View.Details, FullRowSelect = true, GridLines = false, Font = T.FSmall,
-                BackColor = T.PanelBg, BorderStyle = BorderStyle.None
+                View = View.Details, FullRowSelect = true, GridLines = false, Font = Theme.FSmall,
+                BackColor = Theme.PanelBg, BorderStyle = BorderStyle.None
             };
             lvMockMails.Columns.Add("Time", 68); lvMockMails.Columns.Add("Client", 120);
             lvMockMails.Columns.Add("From", 130); lvMockMails.Columns.Add("To", 105);
             lvMockMails.Columns.Add("Subject", 60);
 
-            var splitter = new Splitter { Dock = DockStyle.Left, Width = SPLITTER_W, BackColor = T.PanelBorder, MinSize = 200, MinExtra = 200, Cursor = Cursors.VSplit };
+            var splitter = new Splitter { Dock = DockStyle.Left, Width = SPLITTER_W, BackColor = Theme.PanelBorder, MinSize = 200, MinExtra = 200, Cursor = Cursors.VSplit };
 
-            var tabs = new TabControl { Dock = DockStyle.Fill, Font = T.FSmall };
+            var tabs = new TabControl { Dock = DockStyle.Fill, Font = Theme.FSmall };
             var tabFmt = new TabPage("Formatted");
             var tabRaw = new TabPage("Raw");
-            rtbMockFmt = new RichTextBox { Dock = DockStyle.Fill, Font = T.FMonoSm, BackColor = T.PanelBg, ForeColor = T.TextMain, ReadOnly = true, BorderStyle = BorderStyle.None };
-            rtbMockRaw = new RichTextBox { Dock = DockStyle.Fill, Font = T.FMonoSm, BackColor = T.ConsoleBg, ForeColor = T.ConsoleFg, ReadOnly = true, BorderStyle = BorderStyle.None };
+            rtbMockFmt = new RichTextBox { Dock = DockStyle.Fill, Font = Theme.FMonoSm, BackColor = Theme.PanelBg, ForeColor = Theme.TextMain, ReadOnly = true, BorderStyle = BorderStyle.None };
+            rtbMockRaw = new RichTextBox { Dock = DockStyle.Fill, Font = Theme.FMonoSm, BackColor = Theme.ConsoleBg, ForeColor = Theme.ConsoleFg, ReadOnly = true, BorderStyle = BorderStyle.None };
             tabFmt.Controls.Add(rtbMockFmt);
             tabRaw.Controls.Add(rtbMockRaw);
             tabs.TabPages.AddRange(new[] { tabFmt, tabRaw });
@@ -486,37 +486,37 @@ namespace SimpleTroubleshooter
         {
             var page = MakePage("Network Diagnostics", "Adapters, port availability, and TCP connectivity test");
 
-            var tcpCard = T.Card(16);
+            var tcpCard = Theme.Card(16);
             tcpCard.Height = 82;
             tcpCard.Dock = DockStyle.Top;
 
             var tcpTitle = SLabel("TCP Connection Test"); tcpTitle.Location = new Point(COL_L, 6); tcpTitle.Width = 700; tcpTitle.Dock = DockStyle.None;
-            var hostLbl = new Label { Text = "Host / IP:", Location = new Point(COL_L, 40), AutoSize = true, Font = T.FReg };
-            txtTcpHost = new TextBox { Location = new Point(86, 36), Width = 240, Font = T.FReg, BorderStyle = BorderStyle.FixedSingle, Text = "smtp.office365.com" };
-            var portLbl = new Label { Text = "Port:", Location = new Point(340, 40), AutoSize = true, Font = T.FReg };
+            var hostLbl = new Label { Text = "Host / IP:", Location = new Point(COL_L, 40), AutoSize = true, Font = Theme.FReg };
+            txtTcpHost = new TextBox { Location = new Point(86, 36), Width = 240, Font = Theme.FReg, BorderStyle = BorderStyle.FixedSingle, Text = "smtp.office365.com" };
+            var portLbl = new Label { Text = "Port:", Location = new Point(340, 40), AutoSize = true, Font = Theme.FReg };
             numTcpPort = Num(1, 65535, 587, 74, new Point(374, 36));
-            btnTcpTest = T.Btn("Test TCP", T.Blue, Color.White, T.BlueHover, 96, BTN_H);
+            btnTcpTest = Theme.Btn("Test TCP", Theme.Blue, Color.White, Theme.BlueHover, 96, BTN_H);
             btnTcpTest.Location = new Point(460, 36);
-            lblTcpResult = new Label { Location = new Point(570, 40), AutoSize = true, Font = T.FSec };
+            lblTcpResult = new Label { Location = new Point(570, 40), AutoSize = true, Font = Theme.FSec };
 
             tcpCard.Controls.AddRange(new Control[] { tcpTitle, hostLbl, txtTcpHost, portLbl, numTcpPort, btnTcpTest, lblTcpResult });
 
-            var div = new Panel { Height = 8, Dock = DockStyle.Top, BackColor = T.ContentBg };
+            var div = new Panel { Height = 8, Dock = DockStyle.Top, BackColor = Theme.ContentBg };
 
-            var portCard = T.Card(0);
+            var portCard = Theme.Card(0);
             portCard.Height = 240;
             portCard.Dock = DockStyle.Top;
             portCard.MinimumSize = new Size(0, 100);
 
-            var portHeader = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = T.PanelBg, Padding = new Padding(10, 7, 8, 0) };
-            var portTitle = new Label { Text = "PORT AVAILABILITY", Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = T.TextMuted, Dock = DockStyle.Left, AutoSize = true };
-            btnRefreshPorts = T.BtnGhost("Refresh", 78, 24); btnRefreshPorts.Dock = DockStyle.Right;
+            var portHeader = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = Theme.PanelBg, Padding = new Padding(10, 7, 8, 0) };
+            var portTitle = new Label { Text = "PORT AVAILABILITY", Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = Theme.TextMuted, Dock = DockStyle.Left, AutoSize = true };
+            btnRefreshPorts = Theme.BtnGhost("Refresh", 78, 24); btnRefreshPorts.Dock = DockStyle.Right;
             portHeader.Controls.AddRange(new Control[] { btnRefreshPorts, portTitle });
 
             lvPorts = new ListView
             {
                 Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = false,
-                Font = T.FSmall, BackColor = T.PanelBg, BorderStyle = BorderStyle.None,
+                Font = Theme.FSmall, BackColor = Theme.PanelBg, BorderStyle = BorderStyle.None,
                 HeaderStyle = ColumnHeaderStyle.Nonclickable
             };
             lvPorts.Columns.Add("Port", 58); lvPorts.Columns.Add("Service", 220); lvPorts.Columns.Add("Status", 130);
@@ -524,19 +524,19 @@ namespace SimpleTroubleshooter
             portCard.Controls.Add(lvPorts);
             portCard.Controls.Add(portHeader);
 
-            var splitter = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = T.PanelBorder, MinSize = 100, MinExtra = 100, Cursor = Cursors.HSplit };
+            var splitter = new Splitter { Dock = DockStyle.Top, Height = SPLITTER_W, BackColor = Theme.PanelBorder, MinSize = 100, MinExtra = 100, Cursor = Cursors.HSplit };
 
-            var adapterCard = T.Card(0);
+            var adapterCard = Theme.Card(0);
             adapterCard.Dock = DockStyle.Fill;
 
-            var adaptHeader = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = T.PanelBg, Padding = new Padding(10, 6, 0, 0) };
-            var adaptTitle = new Label { Text = "NETWORK ADAPTERS", Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = T.TextMuted, Dock = DockStyle.Left, AutoSize = true };
+            var adaptHeader = new Panel { Dock = DockStyle.Top, Height = 34, BackColor = Theme.PanelBg, Padding = new Padding(10, 6, 0, 0) };
+            var adaptTitle = new Label { Text = "NETWORK ADAPTERS", Font = new Font("Segoe UI", 7.5f, FontStyle.Bold), ForeColor = Theme.TextMuted, Dock = DockStyle.Left, AutoSize = true };
             adaptHeader.Controls.Add(adaptTitle);
 
             lvAdapters = new ListView
             {
                 Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, GridLines = false,
-                Font = T.FSmall, BackColor = T.PanelBg, BorderStyle = BorderStyle.None
+                Font = Theme.FSmall, BackColor = Theme.PanelBg, BorderStyle = BorderStyle.None
             };
             lvAdapters.Columns.Add("Name", 148); lvAdapters.Columns.Add("Type", 86);
             lvAdapters.Columns.Add("Status", 68); lvAdapters.Columns.Add("IPv4", 150);
@@ -557,7 +557,7 @@ namespace SimpleTroubleshooter
 
         Panel MakePage(string title, string subtitle)
         {
-            var p = new Panel { Dock = DockStyle.Fill, BackColor = T.ContentBg, Visible = false };
+            var p = new Panel { Dock = DockStyle.Fill, BackColor = Theme.ContentBg, Visible = false };
             p.Tag = new[] { title, subtitle };
             pnlContent.Controls.Add(p);
             return p;
@@ -569,9 +569,9 @@ namespace SimpleTroubleshooter
             string title = tags?.Length > 0 ? tags[0] : "";
             string sub = tags?.Length > 1 ? tags[1] : "";
 
-            var hdr = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = T.ContentBg };
-            var titleLbl = new Label { Text = title, Font = T.FTitle, ForeColor = T.TextMain, AutoSize = true, Location = new Point(0, 4) };
-            var subLbl = new Label { Text = sub, Font = T.FSmall, ForeColor = T.TextMuted, AutoSize = true, Location = new Point(2, 30) };
+            var hdr = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Theme.ContentBg };
+            var titleLbl = new Label { Text = title, Font = Theme.FTitle, ForeColor = Theme.TextMain, AutoSize = true, Location = new Point(0, 4) };
+            var subLbl = new Label { Text = sub, Font = Theme.FSmall, ForeColor = Theme.TextMuted, AutoSize = true, Location = new Point(2, 30) };
             hdr.Controls.AddRange(new Control[] { titleLbl, subLbl });
             page.Controls.Add(hdr);
 
@@ -584,13 +584,13 @@ namespace SimpleTroubleshooter
         { ctrl.Location = new Point(x, y); parent.Controls.Add(ctrl); x += ctrl.Width; }
 
         static NumericUpDown Num(int min, int max, int val, int width, Point loc)
-        => new NumericUpDown { Minimum = min, Maximum = max, Value = val, Width = width, Location = loc, Font = T.FReg };
+        => new NumericUpDown { Minimum = min, Maximum = max, Value = val, Width = width, Location = loc, Font = Theme.FReg };
 
         static Label SLabel(string text) => new Label
         {
             Text = text.ToUpperInvariant(),
             Font = new Font("Segoe UI", 7.5f, FontStyle.Bold),
-            ForeColor = T.TextMuted,
+            ForeColor = Theme.TextMuted,
             AutoSize = false,
             Height = 20
         };
@@ -621,7 +621,7 @@ namespace SimpleTroubleshooter
             btnOpenHttp.Click += (s, e) => OpenUrl($"http://localhost:{_web.CurrentHttpPort}");
             btnOpenHttps.Click += (s, e) => OpenUrl($"https://localhost:{_web.CurrentHttpsPort}");
             btnExportCert.Click += (s, e) => ExportCertAction();
-            _web.LogMessage += (msg, isErr) => AppendWebLog(msg, isErr ? T.Red : T.TextMuted);
+            _web.LogMessage += (msg, isErr) => AppendWebLog(msg, isErr ? Theme.Red : Theme.TextMuted);
             _web.RequestReceived += (req) =>
             {
                 BeginInvoke(new Action(() =>
@@ -632,7 +632,7 @@ namespace SimpleTroubleshooter
                     item.SubItems.Add(req.StatusCode.ToString()); item.SubItems.Add(req.DurationMs.ToString());
                     item.SubItems.Add(req.TlsInfo ?? "None");
                     item.Tag = req;
-                    item.ForeColor = req.Protocol == "HTTPS" ? T.Green : T.TextMain;
+                    item.ForeColor = req.Protocol == "HTTPS" ? Theme.Green : Theme.TextMain;
                     lvRequests.Items.Insert(0, item);
                     if (lvRequests.Items.Count > 250) lvRequests.Items.RemoveAt(lvRequests.Items.Count - 1);
                 }));
@@ -662,10 +662,10 @@ namespace SimpleTroubleshooter
             {
                 btnTestPort.Enabled = false;
                 lblPortResult.Text = "Testing...";
-                lblPortResult.ForeColor = T.TextMuted;
+                lblPortResult.ForeColor = Theme.TextMuted;
                 var res = await NetworkUtils.TestTcpConnectionAsync(txtSmtpHost.Text.Trim(), (int)numSmtpPort.Value, 3000);
                 lblPortResult.Text = res.Item1 ? $"Open ({res.Item2} ms)" : "Unreachable";
-                lblPortResult.ForeColor = res.Item1 ? T.Green : T.Red;
+                lblPortResult.ForeColor = res.Item1 ? Theme.Green : Theme.Red;
                 btnTestPort.Enabled = true;
             };
             btnAddAttach.Click += (s, e) =>
@@ -734,11 +734,11 @@ namespace SimpleTroubleshooter
             btnRefreshPorts.Click += (s, e) => RefreshPorts();
             btnTcpTest.Click += async (s, e) =>
             {
-                btnTcpTest.Enabled = false; lblTcpResult.Text = "Testing..."; lblTcpResult.ForeColor = T.TextMuted;
+                btnTcpTest.Enabled = false; lblTcpResult.Text = "Testing..."; lblTcpResult.ForeColor = Theme.TextMuted;
                 var host = txtTcpHost.Text.Trim(); int port = (int)numTcpPort.Value;
                 var res = await NetworkUtils.TestTcpConnectionAsync(host, port, 4000);
-                if (res.Item1) { lblTcpResult.Text = $"Connected ({res.Item2} ms)"; lblTcpResult.ForeColor = T.Green; SetStatus($"TCP: {host}:{port} — OPEN ({res.Item2} ms)"); }
-                else { lblTcpResult.Text = "Failed: " + res.Item3; lblTcpResult.ForeColor = T.Red; SetStatus($"TCP: {host}:{port} — UNREACHABLE"); }
+                if (res.Item1) { lblTcpResult.Text = $"Connected ({res.Item2} ms)"; lblTcpResult.ForeColor = Theme.Green; SetStatus($"TCP: {host}:{port} — OPEN ({res.Item2} ms)"); }
+                else { lblTcpResult.Text = "Failed: " + res.Item3; lblTcpResult.ForeColor = Theme.Red; SetStatus($"TCP: {host}:{port} — UNREACHABLE"); }
                 btnTcpTest.Enabled = true;
             };
         }
@@ -756,9 +756,9 @@ namespace SimpleTroubleshooter
         {
             int hp = (int)numHttpPort.Value, sp = (int)numHttpsPort.Value;
             lblHttpSt.Text = NetworkUtils.IsPortInUse(hp) ? "(IN USE)" : "(free)";
-            lblHttpSt.ForeColor = NetworkUtils.IsPortInUse(hp) ? T.Orange : T.TextMuted;
+            lblHttpSt.ForeColor = NetworkUtils.IsPortInUse(hp) ? Theme.Orange : Theme.TextMuted;
             lblHttpsSt.Text = NetworkUtils.IsPortInUse(sp) ? "(IN USE)" : "(free)";
-            lblHttpsSt.ForeColor = NetworkUtils.IsPortInUse(sp) ? T.Orange : T.TextMuted;
+            lblHttpsSt.ForeColor = NetworkUtils.IsPortInUse(sp) ? Theme.Orange : Theme.TextMuted;
         }
 
         void StartWebAction()
@@ -782,13 +782,13 @@ namespace SimpleTroubleshooter
                 btnStopWeb.Enabled = true; btnOpenHttp.Enabled = enableHttp; btnOpenHttps.Enabled = enableHttps;
                 chkHttp.Enabled = numHttpPort.Enabled = chkHttps.Enabled = numHttpsPort.Enabled = txtCertHost.Enabled = false;
                 string st = "Running: "; if (enableHttp) st += $"HTTP (:{hp}) "; if (enableHttps) st += $"HTTPS (:{sp}) ";
-                lblWebStatus.Text = st; lblWebStatus.ForeColor = T.Green;
+                lblWebStatus.Text = st; lblWebStatus.ForeColor = Theme.Green;
                 SetStatus("Web server " + st);
             }
             catch (Exception ex)
             {
                 btnStartWeb.Enabled = true;
-                lblWebStatus.Text = "FAILED"; lblWebStatus.ForeColor = T.Red;
+                lblWebStatus.Text = "FAILED"; lblWebStatus.ForeColor = Theme.Red;
                 MessageBox.Show("Could not start Web Server:\n\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -797,7 +797,7 @@ namespace SimpleTroubleshooter
         {
             _web.Stop(); btnStartWeb.Enabled = true; btnStopWeb.Enabled = false; btnOpenHttp.Enabled = btnOpenHttps.Enabled = false;
             chkHttp.Enabled = numHttpPort.Enabled = chkHttps.Enabled = numHttpsPort.Enabled = txtCertHost.Enabled = true;
-            lblWebStatus.Text = "Stopped"; lblWebStatus.ForeColor = T.TextMuted;
+            lblWebStatus.Text = "Stopped"; lblWebStatus.ForeColor = Theme.TextMuted;
             SetStatus("Web server stopped"); UpdateWebPortStatus();
         }
 
@@ -863,7 +863,7 @@ namespace SimpleTroubleshooter
                     if (colon > 0) p.CustomHeaders.Add(new KeyValuePair<string, string>(line.Substring(0, colon).Trim(), line.Substring(colon + 1).Trim()));
                 }
             btnSend.Enabled = false; btnCancel.Enabled = true;
-            lblSendStatus.Text = $"Sending to {p.ServerHost}:{p.ServerPort}..."; lblSendStatus.ForeColor = T.Orange;
+            lblSendStatus.Text = $"Sending to {p.ServerHost}:{p.ServerPort}..."; lblSendStatus.ForeColor = Theme.Orange;
             rtbTranscript.Clear();
             AppendTranscript(TranscriptType.Info, $"=== SESSION [{DateTime.Now:yyyy-MM-dd HH:mm:ss}] ===");
             _smtpCts = new CancellationTokenSource();
@@ -871,16 +871,16 @@ namespace SimpleTroubleshooter
             {
                 var res = await _smtp.SendTestEmailAsync(p, _smtpCts.Token);
                 lblMetrics.Text = $"Connect:{res.ConnectTimeMs}ms  TLS:{res.TlsHandshakeTimeMs}ms  Auth:{res.AuthTimeMs}ms  Send:{res.SendTimeMs}ms  Total:{res.TotalTimeMs}ms";
-                if (res.Success) { lblSendStatus.Text = "Delivered in " + res.TotalTimeMs + " ms"; lblSendStatus.ForeColor = T.Green; SetStatus("SMTP: delivered"); }
-                else { lblSendStatus.Text = "Failed: " + res.Message; lblSendStatus.ForeColor = T.Red; SetStatus("SMTP: failed"); }
+                if (res.Success) { lblSendStatus.Text = "Delivered in " + res.TotalTimeMs + " ms"; lblSendStatus.ForeColor = Theme.Green; SetStatus("SMTP: delivered"); }
+                else { lblSendStatus.Text = "Failed: " + res.Message; lblSendStatus.ForeColor = Theme.Red; SetStatus("SMTP: failed"); }
             }
-            catch (Exception ex) { lblSendStatus.Text = "Error: " + ex.Message; lblSendStatus.ForeColor = T.Red; }
+            catch (Exception ex) { lblSendStatus.Text = "Error: " + ex.Message; lblSendStatus.ForeColor = Theme.Red; }
             finally { btnSend.Enabled = true; btnCancel.Enabled = false; _smtpCts = null; }
         }
 
         void AppendTranscript(TranscriptType type, string line)
         {
-            Color col = T.ConsoleFg;
+            Color col = Theme.ConsoleFg;
             switch (type)
             {
                 case TranscriptType.Sent: col = Color.FromArgb(56, 189, 248); break;
@@ -898,14 +898,14 @@ namespace SimpleTroubleshooter
         void StartMockAction()
         {
             int port = (int)numMockPort.Value;
-            try { _mock.Start(port); btnStartMock.Enabled = false; btnStopMock.Enabled = true; numMockPort.Enabled = false; lblMockStatus.Text = $"Listening on port {port}"; lblMockStatus.ForeColor = T.Green; SetStatus("Mock SMTP listening on :" + port); }
+            try { _mock.Start(port); btnStartMock.Enabled = false; btnStopMock.Enabled = true; numMockPort.Enabled = false; lblMockStatus.Text = $"Listening on port {port}"; lblMockStatus.ForeColor = Theme.Green; SetStatus("Mock SMTP listening on :" + port); }
             catch (Exception ex) { MessageBox.Show("Could not start Mock SMTP:\n\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
 
         void StopMockAction()
         {
             _mock.Stop(); btnStartMock.Enabled = true; btnStopMock.Enabled = false; numMockPort.Enabled = true;
-            lblMockStatus.Text = "Stopped"; lblMockStatus.ForeColor = T.TextMuted; SetStatus("Mock SMTP stopped");
+            lblMockStatus.Text = "Stopped"; lblMockStatus.ForeColor = Theme.TextMuted; SetStatus("Mock SMTP stopped");
         }
 
         static string ExtractBody(string raw)
@@ -935,7 +935,7 @@ namespace SimpleTroubleshooter
             for (int i = 0; i < ports.Length; i++)
             {
                 bool inUse = NetworkUtils.IsPortInUse(ports[i]);
-                var item = new ListViewItem(ports[i].ToString()); item.SubItems.Add(names[i]); item.SubItems.Add(inUse ? "IN USE" : "Available"); item.ForeColor = inUse ? T.Red : T.Green;
+                var item = new ListViewItem(ports[i].ToString()); item.SubItems.Add(names[i]); item.SubItems.Add(inUse ? "IN USE" : "Available"); item.ForeColor = inUse ? Theme.Red : Theme.Green;
                 lvPorts.Items.Add(item);
             }
         }

@@ -27,7 +27,7 @@ namespace SimpleTroubleshooter
     // Design System
     // ==================================================================================
 
-    public static class T
+    public static class Theme
     {
         // Sidebar
         public static readonly Color SidebarBg      = Color.FromArgb(22, 27, 34);
