@@ -164,14 +164,12 @@ namespace SimpleTroubleshooter
                             }
                             else if (commandLine.StartsWith("MAIL FROM:", StringComparison.OrdinalIgnoreCase))
                             {
-                                string fromVal = commandLine.Substring(10).Trim().Split(' ')[0].Trim(new char[] { '<', '>', ' ' });
-                                currentMessage.From = fromVal;
+                                currentMessage.From = commandLine.Substring(10).Trim().Split(' ')[0].Trim(new char[] { '<', '>', ' ' });
                                 await writer.WriteLineAsync("250 2.1.0 Ok");
                             }
                             else if (commandLine.StartsWith("RCPT TO:", StringComparison.OrdinalIgnoreCase))
                             {
-                                string rcptVal = commandLine.Substring(8).Trim(new char[] { '<', '>', ' ' });
-                                currentMessage.Recipients.Add(rcptVal);
+                                currentMessage.Recipients.Add(commandLine.Substring(8).Trim(new char[] { '<', '>', ' ' }));
                                 await writer.WriteLineAsync("250 2.1.5 Ok");
                             }
                             else if (commandLine.StartsWith("RSET", StringComparison.OrdinalIgnoreCase))
